@@ -358,3 +358,62 @@ internal sealed class Engine : IDisposable
         finally { process.Dispose(); }
     }
 }
+
+/// <summary>
+/// Puts the engine into a Windows job object that ends it and its children when the app ends, even
+/// on a crash. Where there are no job objects it does nothing.
+/// </summary>
+[SuppressUnmanagedCodeSecurity]
+internal static class ProcessBudget
+{
+    const int ExtendedLimitInformation = 9;
+    const uint KillOnJobClose = 0x2000;
+    // Never closed: the handle closes when the app's process ends, and the job then ends the engine.
+    static IntPtr job;
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct Limits
+    {
+        public long PerProcessUserTimeLimit, PerJobUserTimeLimit;
+        public uint LimitFlags;
+        public UIntPtr MinimumWorkingSetSize, MaximumWorkingSetSize;
+        public uint ActiveProcessLimit;
+        public UIntPtr Affinity;
+        public uint PriorityClass, SchedulingClass;
+        public ulong ReadOperations, WriteOperations, OtherOperations, ReadBytes, WriteBytes, OtherBytes;
+        public UIntPtr ProcessMemoryLimit, JobMemoryLimit, PeakProcessMemoryUsed, PeakJobMemoryUsed;
+    }
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    static extern IntPtr CreateJobObject(IntPtr attributes, string? name);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    static extern bool SetInformationJobObject(IntPtr job, int type, ref Limits info, int length);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    static extern bool AssignProcessToJobObject(IntPtr job, IntPtr process);
+
+    public static void Attach(Process process)
+    {
+        if (!OperatingSystem.IsWindows()) return;
+        lock (typeof(ProcessBudget))
+        {
+            if (job == IntPtr.Zero)
+            {
+                var created = CreateJobObject(IntPtr.Zero, null);
+                var limits = new Limits { LimitFlags = KillOnJobClose };
+                if (created == IntPtr.Zero || !SetInformationJobObject(created, ExtendedLimitInformation, ref limits, Marshal.SizeOf<Limits>()))
+                    throw new IOException("Cannot limit the recovery engine's lifetime: " + Marshal.GetLastPInvokeErrorMessage());
+                job = created;
+            }
+            if (!AssignProcessToJobObject(job, process.Handle))
+                throw new IOException("Cannot attach the recovery engine: " + Marshal.GetLastPInvokeErrorMessage());
+        }
+    }
+}
+
+internal static class Program
+{
+    [STAThread]
+    static void Main() => new Application().Run(new Studio());
+}

@@ -1,0 +1,18 @@
+namespace SaveMyVideo.Tests;
+
+public class AccountTests
+{
+    [Fact]
+    public async Task AccountIsInactiveAndPromoCodesAreRefused()
+    {
+        using var harness = new Harness();
+        var account = (await harness.Engine.Call("account"))!;
+        Assert.Equal("INACTIVE", (string)account["status"]!);
+        Assert.InRange((long)account["issued"]!, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 60);
+
+        var empty = await Assert.ThrowsAsync<IOException>(() => harness.Engine.Call("activate", new { code = "" }));
+        Assert.Contains("Enter", empty.Message);
+        var madeUp = await Assert.ThrowsAsync<IOException>(() => harness.Engine.Call("activate", new { code = "SMV-1234-ABCD" }));
+        Assert.Contains("not valid", madeUp.Message);
+    }
+}
