@@ -122,7 +122,188 @@ function keep(view, file, source) {
   return results.get(id).view;
 }
 
-const ops = { account, activate };
+// Video prices by the original file's size, in millionths of a USDT; over the last limit 19.99.
+const VIDEO_PRICES = [[10 * MB, 1990000], [50 * MB, 2990000], [100 * MB, 5000000], [500 * MB, 7990000], [1024 * MB, 9990000], [5120 * MB, 14990000]];
+
+async function video(task, folder, { path: source, reference }) {
+  const size = fs.statSync(source).size;
+  const diagnosis = {}, notes = [];
+  progress('Inspecting the recording');
+  const info = await probe(task, source).catch(error => { check(task); return { error: error.message }; });
+  diagnosis.source = info;
+  const duration = Number(info.format?.duration) || undefined;
+  let extension = path.extname(source).slice(1).toLowerCase() || 'mp4';
+  let recovered = path.join(folder, 'recovered.' + extension), method, frames = 0;
+  try {
+    await ffmpeg(task, ['-err_detect', 'ignore_err', '-fflags', '+genpts+discardcorrupt+igndts', '-i', source,
+      '-map', '0:v?', '-map', '0:a?', '-c', 'copy', recovered], 'Copying the readable streams', duration);
+    frames = await verify(task, recovered, duration);
+    method = 'Independent repair: the readable video and audio were copied with error tolerance.';
+  } catch (error) {
+    check(task);
+    diagnosis.independentRepair = error.message;
+  }
+  if (!frames && reference) {
+    extension = 'mp4';
+    recovered = await rebuild(task, folder, source, reference, diagnosis);
+    frames = await verify(task, recovered);
+    method = 'Rebuilt with the reference recording\'s H.264 parameters.';
+    notes.push('Only the video stream can be rebuilt from a recording without its index; its audio is not recovered.');
+  }
+  if (!frames) {
+    throw new Error(reference
+      ? 'No decodable video could be recovered, even with the reference recording.'
+      : 'This recording could not be repaired on its own. Choose a healthy reference recording from the same device and try again.');
+  }
+
+  const out = await probe(task, recovered);
+  diagnosis.recovered = out;
+  const picture = out.streams.find(stream => stream.codec_type === 'video');
+  const audio = out.streams.filter(stream => stream.codec_type === 'audio');
+  const length = Number(out.format.duration) || 0;
+  const start = stream => Number(stream.start_time) || 0;
+  const end = stream => start(stream) + (Number(stream.duration) || length);
+  const stats = { width: picture.width, height: picture.height, duration: length, frames, videoCodec: picture.codec_name, audioCodecs: audio.map(stream => stream.codec_name) };
+  if (audio.length) stats.sync = { start: +(start(audio[0]) - start(picture)).toFixed(3), end: +(end(audio[0]) - end(picture)).toFixed(3) };
+
+  const stills = [];
+  for (let index = 0; index < 4; index++) {
+    progress('Decoding stills', index, 4);
+    const still = path.join(folder, `still-${index + 1}.png`);
+    await run(task, settings.ffmpeg, ['-hide_banner', '-nostdin', '-v', 'error', '-y', '-ss', (length * (2 * index + 1) / 8).toFixed(3), '-i', recovered, '-frames:v', '1', still]);
+    if (fs.existsSync(still)) stills.push(still);
+  }
+  const clip = path.join(folder, 'preview.mp4');
+  await ffmpeg(task, ['-i', recovered, '-map', '0:v:0', '-map', '0:a:0?', '-vf',
+    "scale=-2:'trunc(min(360,ih)/2)*2',drawtext=text=PREVIEW:fontcolor=white@0.7:borderw=2:fontsize=h/6:x=(w-text_w)/2:y=(h-text_h)/2",
+    '-c:v', 'libx264', '-preset', 'veryfast', '-crf', '30', '-pix_fmt', 'yuv420p', '-c:a', 'aac', '-b:a', '96k', clip], 'Rendering the watermarked preview', length);
+  notes.push(`${frames} frames decoded to the end without a fatal error.`, 'The preview is watermarked and reduced; the exported file is the full-quality recovery.');
+  return keep({
+    kind: 'video', status: 'VIDEO RECOVERED', method, stats, frames: stills, clip, notes, diagnosis,
+    sourceName: path.basename(source), extension, base: (VIDEO_PRICES.find(([limit]) => size <= limit) ?? [0, 19990000])[1]
+  }, recovered, source);
+}
+
+// Decodes the whole file and counts its video frames.
+function verify(task, file, duration) {
+  return ffmpeg(task, ['-v', 'error', '-i', file, '-map', '0:v:0', '-f', 'null', '-'], 'Verifying by decoding to the end', duration);
+}
+
+// Reads a file through a cached window, so large recordings are walked without loading them whole.
+function reader(file) {
+  const fd = fs.openSync(file, 'r'), size = fs.fstatSync(fd).size, window = Buffer.alloc(4 * MB);
+  let from = 0, to = 0;
+  const at = (position, length) => {
+    if (position < from || position + length > to) {
+      from = position;
+      to = from + fs.readSync(fd, window, 0, window.length, from);
+    }
+    return position - from;
+  };
+  return {
+    size,
+    u8: position => window[at(position, 1)],
+    u16: position => window.readUInt16BE(at(position, 2)),
+    u32: position => window.readUInt32BE(at(position, 4)),
+    slice: (position, length) => {
+      if (length > window.length) { const bytes = Buffer.alloc(length); fs.readSync(fd, bytes, 0, length, position); return bytes; }
+      const offset = at(position, length);
+      return Buffer.from(window.subarray(offset, offset + length));
+    },
+    close: () => fs.closeSync(fd)
+  };
+}
+
+// MP4 boxes between start and end: type, content start and end (clamped to the file, which may be cut).
+function* boxes(file, start, end) {
+  for (let position = start; position + 8 <= end;) {
+    let size = file.u32(position), header = 8;
+    const type = file.slice(position + 4, 4).toString('latin1');
+    if (size === 1) { size = file.u32(position + 8) * 2 ** 32 + file.u32(position + 12); header = 16; }
+    else if (size === 0) size = end - position;
+    if (size < header) return;
+    yield { type, start: position + header, end: Math.min(position + size, end) };
+    position += size;
+  }
+}
+
+// Finds the first box along a path of types; sample descriptions and entries hold their children after
+// a fixed header.
+const SKIP = { stsd: 8, avc1: 78, avc3: 78 };
+function find(file, start, end, types) {
+  for (const box of boxes(file, start, end)) {
+    if (!types[0].split('|').includes(box.type)) continue;
+    if (types.length === 1) return box;
+    const found = find(file, box.start + (SKIP[box.type] ?? 0), box.end, types.slice(1));
+    if (found) return found;
+  }
+}
+
+const NAL_TYPES = new Set([1, 5, 6, 7, 8, 9]);
+
+async function rebuild(task, folder, source, reference, diagnosis) {
+  progress('Reading the reference recording');
+  const stream = (await probe(task, reference)).streams.find(item => item.codec_type === 'video');
+  if (stream?.codec_name !== 'h264') throw new Error('The reference recording must hold H.264 video in MP4 or MOV.');
+  const { stdout } = await run(task, settings.ffprobe, ['-v', 'error', '-select_streams', 'v:0', '-show_entries', 'packet=size', '-of', 'csv=p=0', reference]);
+  const largest = 2 * Math.max(0, ...stdout.toString().split('\n').map(Number).filter(Number.isFinite));
+  const model = reader(reference);
+  const config = find(model, 0, model.size, ['moov', 'trak', 'mdia', 'minf', 'stbl', 'stsd', 'avc1|avc3', 'avcC']);
+  const sets = [];
+  if (config) {
+    let position = config.start + 5;
+    for (const mask of [31, 255]) {
+      for (let count = model.u8(position++) & mask; count > 0; count--) {
+        const length = model.u16(position);
+        sets.push(model.slice(position + 2, length));
+        position += 2 + length;
+      }
+    }
+  }
+  model.close();
+  if (!sets.length) throw new Error('The reference recording holds no H.264 parameter sets.');
+
+  progress('Walking the damaged recording\'s media data');
+  const damaged = reader(source);
+  const data = find(damaged, 0, damaged.size, ['mdat']) ?? { start: 0, end: damaged.size };
+  const header = position => {
+    if (position + 5 > data.end) return false;
+    const head = damaged.u8(position + 4);
+    return damaged.u32(position) > 0 && !(head & 0x80) && NAL_TYPES.has(head & 31);
+  };
+  const annexB = path.join(folder, 'rebuilt.h264');
+  const output = fs.openSync(annexB, 'w');
+  const start = Buffer.from([0, 0, 0, 1]);
+  for (const set of sets) fs.writeSync(output, Buffer.concat([start, set]));
+  let units = 0, skipped = 0, synced = true;
+  for (let position = data.start; position < data.end;) {
+    const next = header(position) ? position + 4 + damaged.u32(position) : Infinity;
+    // In step with the previous unit one plausible header is enough. After skipped bytes (audio, damage)
+    // the unit must also be no larger than twice the reference's largest frame, or be followed by another
+    // plausible unit, so bytes that only resemble a length are stepped over.
+    if (next <= data.end && (synced || next === data.end || next - position - 4 <= largest || header(next))) {
+      fs.writeSync(output, Buffer.concat([start, damaged.slice(position + 4, next - position - 4)]));
+      units++;
+      position = next;
+      synced = true;
+    } else {
+      position++;
+      skipped++;
+      synced = false;
+    }
+    // Yields now and then, so a cancel request is read.
+    if ((units + skipped) % 65536 === 0) { await new Promise(setImmediate); check(task); }
+  }
+  fs.closeSync(output);
+  damaged.close();
+  diagnosis.rebuild = { reference: path.basename(reference), parameterSets: sets.length, units, skippedBytes: skipped };
+
+  const rebuilt = path.join(folder, 'rebuilt.mp4');
+  await ffmpeg(task, ['-fflags', '+genpts', '-framerate', stream.r_frame_rate, '-f', 'h264', '-i', annexB, '-c', 'copy', rebuilt], 'Wrapping the rebuilt stream');
+  return rebuilt;
+}
+
+const ops = { account, activate, video: request => media(video, request) };
 
 const input = readline.createInterface({ input: process.stdin });
 input.on('line', async line => {
