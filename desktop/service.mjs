@@ -303,7 +303,165 @@ async function rebuild(task, folder, source, reference, diagnosis) {
   return rebuilt;
 }
 
-const ops = { account, activate, video: request => media(video, request) };
+// Decodes a photo at full resolution into RGB bytes, with what the decoder warned about.
+async function decode(task, file) {
+  const info = await probe(task, file).catch(error => { check(task); throw new Error(`This file could not be read as an image. ${error.message}`); });
+  const stream = info.streams.find(item => item.codec_type === 'video');
+  if (!stream?.width) throw new Error('This file could not be read as an image.');
+  const { width, height } = stream;
+  const { stdout, stderr } = await run(task, settings.ffmpeg, ['-hide_banner', '-nostdin', '-v', 'warning', '-i', file, '-frames:v', '1', '-f', 'rawvideo', '-pix_fmt', 'rgb24', 'pipe:1']);
+  if (stdout.length < width * height * 3) throw new Error('This file could not be read as an image.');
+  const pixels = stdout.subarray(0, width * height * 3);
+  const warnings = stderr.split('\n').filter(line => line.trim() && !line.includes('swscaler'));
+  const bands = flatBands(pixels, width, height);
+  return { width, height, pixels, bands, diagnosis: { codec: stream.codec_name, pixelFormat: stream.pix_fmt, fileSize: fs.statSync(file).size, warnings, damagedBands: bands } };
+}
+
+// Damaged bands: runs of at least one JPEG block row (8) of whole rows that decoded to one flat colour,
+// as a cut or corrupted JPEG leaves them.
+function flatBands(pixels, width, height) {
+  const bands = [];
+  let top = -1;
+  for (let y = 0; y <= height; y++) {
+    let flat = y < height;
+    for (let x = 3, row = y * width * 3; flat && x < width * 3; x++) flat = pixels[row + x] === pixels[row + x % 3];
+    if (flat && top < 0) top = y;
+    if (!flat && top >= 0) {
+      if (y - top >= 8) bands.push({ top, rows: y - top });
+      top = -1;
+    }
+  }
+  return bands;
+}
+
+async function writePng(task, folder, pixels, width, height, output) {
+  const raw = path.join(folder, 'pixels.rgb');
+  fs.writeFileSync(raw, pixels);
+  await run(task, settings.ffmpeg, ['-hide_banner', '-nostdin', '-v', 'error', '-y', '-f', 'rawvideo', '-pix_fmt', 'rgb24', '-s', `${width}x${height}`, '-i', raw, '-frames:v', '1', output]);
+  fs.rmSync(raw);
+  return output;
+}
+
+async function inspectPhoto(task, folder, { path: source }) {
+  progress('Decoding the photo');
+  const image = await decode(task, source);
+  const before = await writePng(task, folder, image.pixels, image.width, image.height, path.join(folder, 'before.png'));
+  return { width: image.width, height: image.height, before, diagnosis: image.diagnosis };
+}
+
+// Marks a dot or a stroke: points are fractions of the width and height, the radius a fraction of the
+// shorter side; every pixel whose centre lies within the radius of the path is masked.
+function paint(mask, width, height, { points = [], radius = 0 }) {
+  const r = Math.max(0.5, radius * Math.min(width, height));
+  const at = points.map(([x, y]) => [x * width, y * height]);
+  const segments = at.length === 1 ? [[at[0], at[0]]] : at.slice(1).map((point, index) => [at[index], point]);
+  for (const [[ax, ay], [bx, by]] of segments) {
+    const dx = bx - ax, dy = by - ay, length = dx * dx + dy * dy;
+    for (let y = Math.max(0, Math.floor(Math.min(ay, by) - r)); y < Math.min(height, Math.ceil(Math.max(ay, by) + r)); y++) {
+      for (let x = Math.max(0, Math.floor(Math.min(ax, bx) - r)); x < Math.min(width, Math.ceil(Math.max(ax, bx) + r)); x++) {
+        const t = length ? Math.min(1, Math.max(0, ((x + 0.5 - ax) * dx + (y + 0.5 - ay) * dy) / length)) : 0;
+        const ex = ax + t * dx - x - 0.5, ey = ay + t * dy - y - 0.5;
+        if (ex * ex + ey * ey <= r * r) mask[y * width + x] = 1;
+      }
+    }
+  }
+}
+
+// Fills masked pixels from their unmasked neighbours, layer by layer from the mask's edge inwards: each
+// pixel of a layer takes the average of its known neighbours, then becomes known for the next layer.
+async function fill(task, pixels, mask, width, height) {
+  const known = Uint8Array.from(mask, masked => 1 - masked), queued = new Uint8Array(mask.length);
+  const around = (index, visit) => {
+    const x = index % width, y = (index - x) / width;
+    for (let ny = Math.max(0, y - 1); ny <= Math.min(height - 1, y + 1); ny++)
+      for (let nx = Math.max(0, x - 1); nx <= Math.min(width - 1, x + 1); nx++)
+        if (nx !== x || ny !== y) visit(ny * width + nx);
+  };
+  let layer = [];
+  for (let index = 0; index < mask.length; index++) {
+    if (!mask[index]) continue;
+    let edge = false;
+    around(index, next => { edge ||= known[next] === 1; });
+    if (edge) { layer.push(index); queued[index] = 1; }
+  }
+  while (layer.length) {
+    const values = layer.map(index => {
+      const sum = [0, 0, 0];
+      let count = 0;
+      around(index, next => {
+        if (!known[next]) return;
+        for (let channel = 0; channel < 3; channel++) sum[channel] += pixels[next * 3 + channel];
+        count++;
+      });
+      return sum.map(total => Math.round(total / count));
+    });
+    layer.forEach((index, item) => { pixels.set(values[item], index * 3); known[index] = 1; });
+    const next = [];
+    for (const index of layer) around(index, neighbour => { if (!known[neighbour] && !queued[neighbour]) { queued[neighbour] = 1; next.push(neighbour); } });
+    layer = next;
+    await new Promise(setImmediate);
+    check(task);
+  }
+}
+
+// Enhancement filters in the order they apply; none is a face model (none is available), face is a gentle sharpen.
+const FILTERS = [
+  ['denoise', 'hqdn3d=4:3:6:4.5'],
+  ['deblur', 'unsharp=5:5:1.0'],
+  ['exposure', 'normalize=independence=0'],
+  ['oldPhoto', 'normalize=independence=1,eq=saturation=1.25'],
+  ['face', 'unsharp=3:3:0.4']
+];
+const PHOTO_PRICES = { repair: 990000, enhance2: 990000, enhance4: 1490000, combined: 1990000 };
+
+async function photo(task, folder, { path: source, mode, scale, marks = [], options = {} }) {
+  const factor = Number(scale) === 4 ? 4 : 2;
+  progress('Decoding the photo');
+  const image = await decode(task, source);
+  const { width, height } = image;
+  const before = await writePng(task, folder, image.pixels, width, height, path.join(folder, 'before.png'));
+  const notes = [], steps = [];
+  let output = before;
+  if (mode !== 'enhance') {
+    progress('Filling damaged areas');
+    const mask = new Uint8Array(width * height);
+    for (const mark of marks) paint(mask, width, height, mark);
+    if (options.automatic) for (const band of image.bands) mask.fill(1, band.top * width, (band.top + band.rows) * width);
+    const masked = mask.reduce((total, value) => total + value, 0);
+    const pixels = Buffer.from(image.pixels);
+    await fill(task, pixels, mask, width, height);
+    output = await writePng(task, folder, pixels, width, height, path.join(folder, 'repaired.png'));
+    steps.push(masked ? `${masked} masked pixels filled from their neighbours` : 'readable pixels recovered');
+    notes.push(`${marks.length} brush marks and ${options.automatic ? image.bands.length : 0} detected damaged bands were filled.`);
+  }
+  if (mode !== 'repair') {
+    const chosen = FILTERS.filter(([option]) => options[option]);
+    const filtered = path.join(folder, 'filtered.png');
+    progress('Applying enhancement filters');
+    await run(task, settings.ffmpeg, ['-hide_banner', '-nostdin', '-v', 'error', '-y', '-i', output, '-frames:v', '1',
+      ...(chosen.length ? ['-vf', chosen.map(([, filter]) => filter).join(',')] : []), filtered]);
+    progress(`Upscaling ${factor}x with Real-ESRGAN`);
+    output = path.join(folder, 'enhanced.png');
+    await run(task, settings.realesrgan, ['-i', filtered, '-o', output, '-s', String(factor), '-n', 'realesrgan-x4plus']);
+    steps.push(`${chosen.map(([option]) => option).join(', ') || 'no filters'}, Real-ESRGAN ${factor}x`);
+  }
+  const result = (await probe(task, output)).streams[0];
+  notes.push('The output is a lossless PNG; the original file is left unchanged.');
+  return keep({
+    kind: 'photo', status: { repair: 'PHOTO REPAIRED', enhance: 'PHOTO ENHANCED' }[mode] ?? 'PHOTO REPAIRED AND ENHANCED',
+    method: steps.join('; '), stats: { width, height, outWidth: result.width, outHeight: result.height },
+    originalSize: fs.statSync(source).size, outputSize: fs.statSync(output).size, before, after: output, notes,
+    diagnosis: image.diagnosis, sourceName: path.basename(source), extension: 'png',
+    base: mode === 'enhance' ? PHOTO_PRICES['enhance' + factor] : PHOTO_PRICES[mode] ?? PHOTO_PRICES.combined
+  }, output, source);
+}
+
+const ops = {
+  account, activate,
+  video: request => media(video, request),
+  inspectPhoto: request => media(inspectPhoto, request),
+  photo: request => media(photo, request)
+};
 
 const input = readline.createInterface({ input: process.stdin });
 input.on('line', async line => {
