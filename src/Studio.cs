@@ -441,7 +441,7 @@ internal sealed class Studio : Window
         {
             if (!reviewed.Contains(id)) throw new IOException("Review the preview and select “I reviewed this result” first.");
             // The engine decides whether this export is already paid for.
-            var result = await engine.Call("get", new { id });
+            var result = await engine.Call("get", new { resultId = id });
             if (Flag(result, "authorized")) await Save(result);
             else { checkoutFrom = current; checkoutResult = result; invoice = null; Navigate("Checkout"); }
         }, true));
@@ -462,7 +462,7 @@ internal sealed class Studio : Window
         var area = current;
         await Work(area, async () =>
         {
-            var saved = await engine.Call("export", new { id = S(m, "id"), output = dialog.FileName, confirmOverwrite = true });
+            var saved = await engine.Call("export", new { resultId = S(m, "id"), output = dialog.FileName, confirmOverwrite = true });
             MessageBox.Show(this, S(saved, "saved"), "Export complete", MessageBoxButton.OK, MessageBoxImage.Information);
         });
     }
@@ -543,7 +543,7 @@ internal sealed class Studio : Window
         {
             card.Children.Add(Look.T("Confirmed on TRON mainnet", 15, Look.Mint, true));
             card.Children.Add(Look.T(S(order, "tx"), 12, Look.Sub));
-            if (S(order, "kind") == "file") Look.Row(card).Children.Add(ActionButton("Export this file", async () => { var result = await engine.Call("get", new { id = S(order, "result") }); await Save(result); }, true));
+            if (S(order, "kind") == "file") Look.Row(card).Children.Add(ActionButton("Export this file", async () => { var result = await engine.Call("get", new { resultId = S(order, "result") }); await Save(result); }, true));
             else Look.Row(card).Children.Add(Look.B("View PRO license", () => Navigate("Unlimited PRO")));
         }
         if (status is "Awaiting Confirmation" or "Expired")
