@@ -137,7 +137,7 @@ async function video(task, folder, { path: source, reference }) {
   try {
     await ffmpeg(task, ['-err_detect', 'ignore_err', '-fflags', '+genpts+discardcorrupt+igndts', '-i', source,
       '-map', '0:v?', '-map', '0:a?', '-c', 'copy', recovered], 'Copying the readable streams', duration);
-    frames = await verify(task, recovered, duration);
+    frames = await decodeToEnd(task, recovered, duration);
     method = 'Independent repair: the readable video and audio were copied with error tolerance.';
   } catch (error) {
     check(task);
@@ -146,7 +146,7 @@ async function video(task, folder, { path: source, reference }) {
   if (!frames && reference) {
     extension = 'mp4';
     recovered = await rebuild(task, folder, source, reference, diagnosis);
-    frames = await verify(task, recovered);
+    frames = await decodeToEnd(task, recovered);
     method = 'Rebuilt with the reference recording\'s H.264 parameters.';
     notes.push('Only the video stream can be rebuilt from a recording without its index; its audio is not recovered.');
   }
@@ -185,7 +185,7 @@ async function video(task, folder, { path: source, reference }) {
 }
 
 // Decodes the whole file and counts its video frames.
-function verify(task, file, duration) {
+function decodeToEnd(task, file, duration) {
   return ffmpeg(task, ['-v', 'error', '-i', file, '-map', '0:v:0', '-f', 'null', '-'], 'Verifying by decoding to the end', duration);
 }
 
@@ -456,8 +456,122 @@ async function photo(task, folder, { path: source, mode, scale, marks = [], opti
   }, output, source);
 }
 
+function expire(invoice) {
+  if (invoice.status === AWAITING && now() > invoice.expires) invoice.status = EXPIRED;
+  return invoice;
+}
+
+function invoiceById(id) {
+  const invoice = state.invoices.find(item => item.id === id);
+  if (!invoice) throw new Error('This invoice is not on this computer.');
+  return expire(invoice);
+}
+
+function stored(id) {
+  const kept = results.get(id);
+  if (!kept) throw new Error('This result is no longer available. Run the recovery again.');
+  return kept;
+}
+
+// A result may be exported while PRO is active, or once a file invoice for it is paid.
+const authorized = id => account().status === 'ACTIVE' || state.invoices.some(invoice => invoice.kind === 'file' && invoice.result === id && invoice.status === CONFIRMED);
+
+function buy({ resultId, kind, confirmBilling }) {
+  if (confirmBilling !== true) throw new Error('Confirm the purchase to create an invoice.');
+  if (kind !== 'file' && kind !== 'pro') throw new Error(`Unknown purchase: ${kind}`);
+  const view = kind === 'file' ? stored(resultId).view : null;
+  const base = view ? view.base : PRO_PRICE;
+  // The order's own fraction (1 to 9999 millionths) tells its transfer apart from other awaiting orders.
+  const used = new Set(state.invoices.filter(item => expire(item).status === AWAITING).map(item => item.amount - item.base));
+  let fraction;
+  do fraction = crypto.randomInt(1, 10000); while (used.has(fraction));
+  const created = now();
+  const invoice = {
+    id: crypto.randomBytes(6).toString('hex').toUpperCase(), status: AWAITING, name: view ? view.sourceName : 'Unlimited PRO • 30 days',
+    kind, result: view ? resultId : null, base, amount: base + fraction, wallet: settings.wallet, created, expires: created + INVOICE_SECONDS
+  };
+  state.invoices.push(invoice);
+  save();
+  return invoice;
+}
+
+// Asks the TRON API for confirmed USDT transfers to the wallet within the invoice's window; one of the
+// exact amount (and transaction id, when given) that no other invoice used confirms it.
+async function settle(invoice, txId = '') {
+  const query = new URLSearchParams({
+    only_confirmed: 'true', only_to: 'true', contract_address: settings.usdtContract,
+    min_timestamp: invoice.created * 1000, max_timestamp: invoice.expires * 1000, limit: 200
+  });
+  let transfers;
+  try {
+    const reply = await fetch(`${settings.tronApi}/v1/accounts/${invoice.wallet}/transactions/trc20?${query}`);
+    if (!reply.ok) throw new Error(`HTTP ${reply.status}`);
+    transfers = (await reply.json()).data ?? [];
+  } catch (error) {
+    throw new Error(`The TRON network could not be checked: ${error.cause?.message ?? error.message}`);
+  }
+  if (invoice.status === AWAITING || invoice.status === EXPIRED) {
+    const used = new Set(state.invoices.map(item => item.tx).filter(Boolean));
+    const transfer = transfers.find(item => item.value === String(invoice.amount) && (!txId || item.transaction_id === txId) && !used.has(item.transaction_id));
+    if (transfer) {
+      invoice.status = CONFIRMED;
+      invoice.tx = transfer.transaction_id;
+      if (invoice.kind === 'pro') {
+        state.expires = Math.max(now(), state.expires) + PRO_HOURS * 3600;
+        state.origin = `USDT payment, invoice ${invoice.id}`;
+      }
+    }
+  }
+  expire(invoice);
+  save();
+  return invoice;
+}
+
+async function verify({ invoiceId, txId }) {
+  const invoice = invoiceById(invoiceId);
+  if (invoice.status !== AWAITING && invoice.status !== EXPIRED) return invoice;
+  send({ billingNotice: 'Checking the TRON network for this payment…' });
+  return settle(invoice, String(txId ?? '').trim());
+}
+
+function cancelInvoice({ invoiceId }) {
+  const invoice = invoiceById(invoiceId);
+  if (invoice.status !== AWAITING) throw new Error(`Only an invoice awaiting confirmation can be cancelled; this one is ${invoice.status}.`);
+  invoice.status = CANCELLED;
+  save();
+  return invoice;
+}
+
+const orders = () => state.invoices.map(expire).sort((a, b) => b.created - a.created);
+
+// get and export name the result resultId: the request's own id is the transport's.
+const get = ({ resultId }) => ({ ...stored(resultId).view, authorized: authorized(resultId) });
+
+function exportResult({ resultId, output, confirmOverwrite }) {
+  const kept = stored(resultId);
+  if (!authorized(resultId)) throw new Error('Pay for this file or activate Unlimited PRO to export it.');
+  const exists = fs.existsSync(output);
+  if (exists && fs.realpathSync.native(output) === fs.realpathSync.native(kept.source)) throw new Error('Choose a new filename: exports never replace the original file.');
+  if (exists && confirmOverwrite !== true) throw new Error(`${output} already exists.`);
+  fs.copyFileSync(kept.file, output);
+  return { saved: `Saved to ${output}` };
+}
+
+// While invoices await confirmation they are checked every pollSeconds; a change of status is sent as a
+// notice so Checkout updates by itself.
+function poll() {
+  setTimeout(async () => {
+    for (const invoice of state.invoices.filter(item => item.status === AWAITING)) {
+      try { await settle(invoice); } catch { expire(invoice); }
+      if (invoice.status !== AWAITING) { save(); send({ invoice }); }
+    }
+    poll();
+  }, settings.pollSeconds * 1000).unref();
+}
+poll();
+
 const ops = {
-  account, activate,
+  account, activate, get, export: exportResult, buy, verify, cancelInvoice, orders,
   video: request => media(video, request),
   inspectPhoto: request => media(inspectPhoto, request),
   photo: request => media(photo, request)
