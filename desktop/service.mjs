@@ -16,6 +16,7 @@ const stateFile = path.join(dataFolder, 'state.json');
 const work = fs.mkdtempSync(path.join(os.tmpdir(), 'savemyvideo-'));
 const USDT = 1000000, MB = 1024 * 1024;
 const PRO_PRICE = 100 * USDT, PRO_HOURS = 720, INVOICE_SECONDS = 30 * 60;
+const CANCEL_MESSAGE = 'Operation cancelled. Its unfinished result was discarded.';
 const AWAITING = 'Awaiting Confirmation', CONFIRMED = 'Payment Confirmed', EXPIRED = 'Expired', CANCELLED = 'Cancelled';
 
 // What lasts between runs: the PRO expiry and where it came from, the latest time seen (so a clock turned
@@ -54,7 +55,7 @@ function cancel() {
 }
 
 function check(task) {
-  if (task.cancelled) throw new Error('Operation cancelled. Its unfinished result was discarded.');
+  if (task.cancelled) throw new Error(CANCEL_MESSAGE);
 }
 
 async function media(operation, request) {
@@ -91,7 +92,7 @@ function run(task, command, args, onLine) {
     child.on('close', code => {
       task.children.delete(child);
       const stderr = Buffer.concat(err).toString();
-      if (task.cancelled) reject(new Error('Operation cancelled. Its unfinished result was discarded.'));
+      if (task.cancelled) reject(new Error(CANCEL_MESSAGE));
       else if (code !== 0) reject(new Error(`${path.basename(command)} failed: ${stderr.trim().split('\n').slice(-3).join(' ')}`));
       else resolve({ stdout: Buffer.concat(out), stderr });
     });
@@ -248,19 +249,21 @@ async function rebuild(task, folder, source, reference, diagnosis) {
   const { stdout } = await run(task, settings.ffprobe, ['-v', 'error', '-select_streams', 'v:0', '-show_entries', 'packet=size', '-of', 'csv=p=0', reference]);
   const largest = 2 * Math.max(0, ...stdout.toString().split('\n').map(Number).filter(Number.isFinite));
   const model = reader(reference);
-  const config = find(model, 0, model.size, ['moov', 'trak', 'mdia', 'minf', 'stbl', 'stsd', 'avc1|avc3', 'avcC']);
   const sets = [];
-  if (config) {
-    let position = config.start + 5;
-    for (const mask of [31, 255]) {
+  try {
+    // avcC: 5 bytes of profile and length size, then the counted SPS (low 5 bits) and PPS, each 16-bit sized.
+    const config = find(model, 0, model.size, ['moov', 'trak', 'mdia', 'minf', 'stbl', 'stsd', 'avc1|avc3', 'avcC']);
+    let position = config ? config.start + 5 : 0;
+    for (const mask of config ? [31, 255] : []) {
       for (let count = model.u8(position++) & mask; count > 0; count--) {
         const length = model.u16(position);
         sets.push(model.slice(position + 2, length));
         position += 2 + length;
       }
     }
+  } finally {
+    model.close();
   }
-  model.close();
   if (!sets.length) throw new Error('The reference recording holds no H.264 parameter sets.');
 
   progress('Walking the damaged recording\'s media data');
@@ -276,26 +279,29 @@ async function rebuild(task, folder, source, reference, diagnosis) {
   const start = Buffer.from([0, 0, 0, 1]);
   for (const set of sets) fs.writeSync(output, Buffer.concat([start, set]));
   let units = 0, skipped = 0, synced = true;
-  for (let position = data.start; position < data.end;) {
-    const next = header(position) ? position + 4 + damaged.u32(position) : Infinity;
-    // In step with the previous unit one plausible header is enough. After skipped bytes (audio, damage)
-    // the unit must also be no larger than twice the reference's largest frame, or be followed by another
-    // plausible unit, so bytes that only resemble a length are stepped over.
-    if (next <= data.end && (synced || next === data.end || next - position - 4 <= largest || header(next))) {
-      fs.writeSync(output, Buffer.concat([start, damaged.slice(position + 4, next - position - 4)]));
-      units++;
-      position = next;
-      synced = true;
-    } else {
-      position++;
-      skipped++;
-      synced = false;
+  try {
+    for (let position = data.start; position < data.end;) {
+      const next = header(position) ? position + 4 + damaged.u32(position) : Infinity;
+      // In step with the previous unit one plausible header is enough. After skipped bytes (audio, damage)
+      // the unit must also be no larger than twice the reference's largest frame, or be followed by another
+      // plausible unit, so bytes that only resemble a length are stepped over.
+      if (next <= data.end && (synced || next === data.end || next - position - 4 <= largest || header(next))) {
+        fs.writeSync(output, Buffer.concat([start, damaged.slice(position + 4, next - position - 4)]));
+        units++;
+        position = next;
+        synced = true;
+      } else {
+        position++;
+        skipped++;
+        synced = false;
+      }
+      // Yields now and then, so a cancel request is read.
+      if ((units + skipped) % 65536 === 0) { await new Promise(setImmediate); check(task); }
     }
-    // Yields now and then, so a cancel request is read.
-    if ((units + skipped) % 65536 === 0) { await new Promise(setImmediate); check(task); }
+  } finally {
+    fs.closeSync(output);
+    damaged.close();
   }
-  fs.closeSync(output);
-  damaged.close();
   diagnosis.rebuild = { reference: path.basename(reference), parameterSets: sets.length, units, skippedBytes: skipped };
 
   const rebuilt = path.join(folder, 'rebuilt.mp4');
