@@ -15,4 +15,16 @@ public class AccountTests
         var madeUp = await Assert.ThrowsAsync<IOException>(() => harness.Engine.Call("activate", new { code = "SMV-1234-ABCD" }));
         Assert.Contains("not valid", madeUp.Message);
     }
+
+    [Fact]
+    public async Task ClockTurnedBackReadsAsClockCheckRatherThanActive()
+    {
+        var data = Directory.CreateTempSubdirectory("savemyvideo-state-").FullName;
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        File.WriteAllText(Path.Combine(data, "state.json"), $"{{\"expires\":{now + 7200},\"origin\":\"test\",\"seen\":{now + 3600},\"invoices\":[]}}");
+        using var harness = new Harness(new { dataFolder = data });
+
+        Assert.Equal("CLOCK_CHECK", (string)(await harness.Engine.Call("account"))!["status"]!);
+        Directory.Delete(data, true);
+    }
 }
