@@ -11,6 +11,12 @@ import { spawn } from 'node:child_process';
 import { fileURLToPath } from 'node:url';
 
 const settings = JSON.parse(fs.readFileSync(process.env.SAVEMYVIDEO_SETTINGS || path.join(path.dirname(fileURLToPath(import.meta.url)), 'settings.json'), 'utf8'));
+// A tool named without a folder is taken from beside node.exe when it is there (where the Windows app ships
+// its tools), else from PATH.
+for (const tool of ['ffmpeg', 'ffprobe', 'realesrgan']) {
+  const beside = [settings[tool], settings[tool] + '.exe'].map(name => path.join(path.dirname(process.execPath), name));
+  if (path.basename(settings[tool]) === settings[tool]) settings[tool] = beside.find(file => fs.existsSync(file)) ?? settings[tool];
+}
 const dataFolder = settings.dataFolder || path.join(process.env.LOCALAPPDATA || path.join(os.homedir(), '.local', 'share'), 'SaveMyVideo');
 const stateFile = path.join(dataFolder, 'state.json');
 const work = fs.mkdtempSync(path.join(os.tmpdir(), 'savemyvideo-'));
