@@ -574,8 +574,8 @@ function exportResult({ resultId, output, confirmOverwrite }) {
 function poll() {
   setTimeout(async () => {
     for (const invoice of state.invoices.filter(item => item.status === AWAITING)) {
-      try { await settle(invoice); } catch { expire(invoice); }
-      if (invoice.status !== AWAITING) { save(); send({ invoice }); }
+      try { await settle(invoice); } catch { if (expire(invoice).status !== AWAITING) save(); }
+      if (invoice.status !== AWAITING) send({ invoice });
     }
     poll();
   }, settings.pollSeconds * 1000).unref();
