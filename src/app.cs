@@ -370,6 +370,7 @@ internal static class ProcessBudget
     const uint KillOnJobClose = 0x2000;
     // Never closed: the handle closes when the app's process ends, and the job then ends the engine.
     static IntPtr job;
+    static readonly object gate = new();
 
     [StructLayout(LayoutKind.Sequential)]
     struct Limits
@@ -396,7 +397,7 @@ internal static class ProcessBudget
     public static void Attach(Process process)
     {
         if (!OperatingSystem.IsWindows()) return;
-        lock (typeof(ProcessBudget))
+        lock (gate)
         {
             if (job == IntPtr.Zero)
             {
