@@ -114,6 +114,16 @@ public class PaymentTests : IDisposable
         Assert.Equal("Payment Confirmed", (string)snapshot["status"]!);
     }
 
+    [Fact]
+    public async Task VerifyFailsWithTheReasonWhenTheNetworkIsUnreachable()
+    {
+        using var offline = new Harness(new { tronApi = "http://127.0.0.1:9", wallet = Wallet });
+        var invoice = (await offline.Engine.Call("buy", new { resultId = (string?)null, kind = "pro", confirmBilling = true }))!;
+
+        var error = await Assert.ThrowsAsync<IOException>(() => offline.Engine.Call("verify", new { invoiceId = (string)invoice["id"]!, txId = "" }));
+        Assert.Contains("TRON network could not be checked", error.Message);
+    }
+
     public void Dispose()
     {
         harness.Dispose();
