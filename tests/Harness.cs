@@ -14,6 +14,8 @@ internal sealed class Harness : IDisposable
 {
     public readonly string Folder = Directory.CreateTempSubdirectory("savemyvideo-test-").FullName;
     public readonly Engine Engine;
+    /// <summary>The repository's stubs/ folder, from the test output folder.</summary>
+    public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
 
     public Harness(object? extra = null)
     {
@@ -26,7 +28,7 @@ internal sealed class Harness : IDisposable
         }
         var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "desktop", "settings.json")))!.AsObject();
         settings["dataFolder"] = Path.Combine(Folder, "data");
-        settings["realesrgan"] = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/realesrgan-ncnn-vulkan"));
+        settings["realesrgan"] = Path.Combine(Stubs, "realesrgan-ncnn-vulkan");
         if (extra != null) foreach (var item in JsonSerializer.SerializeToNode(extra)!.AsObject()) settings[item.Key] = item.Value?.DeepClone();
         string file = Path.Combine(Folder, "settings.json");
         File.WriteAllText(file, settings.ToJsonString());

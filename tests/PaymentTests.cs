@@ -9,18 +9,14 @@ public class PaymentTests : IDisposable
     readonly Process tron;
     readonly Harness harness;
     readonly JsonArray transfers = new();
+    readonly string transfersFile = Path.Combine(Path.GetTempPath(), $"tron-{Guid.NewGuid()}.json");
 
     public PaymentTests()
     {
-        var folder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
-        var transfersFile = Path.Combine(Path.GetTempPath(), $"tron-{Guid.NewGuid()}.json");
-        tron = Process.Start(new ProcessStartInfo("node") { ArgumentList = { Path.Combine(folder, "tron.mjs"), transfersFile }, RedirectStandardOutput = true, RedirectStandardInput = true })!;
+        tron = Process.Start(new ProcessStartInfo("node") { ArgumentList = { Path.Combine(Harness.Stubs, "tron.mjs"), transfersFile }, RedirectStandardOutput = true, RedirectStandardInput = true })!;
         string port = tron.StandardOutput.ReadLine()!;
         harness = new Harness(new { tronApi = $"http://127.0.0.1:{port}", wallet = Wallet, pollSeconds = 1 });
-        TransfersFile = transfersFile;
     }
-
-    string TransfersFile { get; }
 
     /// <summary>A confirmed USDT transfer to the seller's wallet, as the TRON network lists it.</summary>
     void Pay(long amount, string tx)
@@ -30,7 +26,7 @@ public class PaymentTests : IDisposable
             ["transaction_id"] = tx, ["block_timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ["from"] = "TBuyer", ["to"] = Wallet,
             ["type"] = "Transfer", ["value"] = amount.ToString(), ["token_info"] = new JsonObject { ["address"] = "TR7NHqjeKQxGTCi8q8ZY4pL8otSzgjLj6t", ["decimals"] = 6 }
         });
-        File.WriteAllText(TransfersFile, transfers.ToJsonString());
+        File.WriteAllText(transfersFile, transfers.ToJsonString());
     }
 
     Task<JsonNode?> Verify(JsonNode invoice, string txId = "") => harness.Engine.Call("verify", new { invoiceId = (string)invoice["id"]!, txId });
@@ -129,6 +125,6 @@ public class PaymentTests : IDisposable
         harness.Dispose();
         tron.Kill();
         tron.Dispose();
-        File.Delete(TransfersFile);
+        File.Delete(transfersFile);
     }
 }
