@@ -118,6 +118,9 @@ async function ffmpeg(task, args, stage, total) {
   return frames;
 }
 
+// Runs ffmpeg quietly for one short step, with no progress of its own.
+const ffmpegStep = (task, args) => run(task, settings.ffmpeg, ['-hide_banner', '-nostdin', '-v', 'error', '-y', ...args]);
+
 async function probe(task, file) {
   const { stdout } = await run(task, settings.ffprobe, ['-v', 'error', '-print_format', 'json', '-show_format', '-show_streams', file]);
   return JSON.parse(stdout.toString());
@@ -177,7 +180,7 @@ async function video(task, folder, { path: source, reference }) {
   for (let index = 0; index < 4; index++) {
     progress('Decoding stills', index, 4);
     const still = path.join(folder, `still-${index + 1}.png`);
-    await run(task, settings.ffmpeg, ['-hide_banner', '-nostdin', '-v', 'error', '-y', '-ss', (length * (2 * index + 1) / 8).toFixed(3), '-i', recovered, '-frames:v', '1', still]);
+    await ffmpegStep(task, ['-ss', (length * (2 * index + 1) / 8).toFixed(3), '-i', recovered, '-frames:v', '1', still]);
     if (fs.existsSync(still)) stills.push(still);
   }
   const clip = path.join(folder, 'preview.mp4');
@@ -315,8 +318,9 @@ async function rebuild(task, folder, source, reference, diagnosis) {
   return rebuilt;
 }
 
-// Decodes a photo at full resolution into RGB bytes, with what the decoder warned about.
-async function decode(task, file) {
+// Decodes a photo at full resolution into RGB bytes, with what the decoder warned about, and writes
+// them as before.png (shown even where the source is WebP or TIFF).
+async function decode(task, folder, file) {
   const info = await probe(task, file).catch(error => { check(task); throw new Error(`This file could not be read as an image. ${error.message}`); });
   const stream = info.streams.find(item => item.codec_type === 'video');
   if (!stream?.width) throw new Error('This file could not be read as an image.');
@@ -326,7 +330,8 @@ async function decode(task, file) {
   const pixels = stdout.subarray(0, width * height * 3);
   const warnings = stderr.split('\n').filter(line => line.trim() && !line.includes('swscaler'));
   const bands = flatBands(pixels, width, height);
-  return { width, height, pixels, bands, diagnosis: { codec: stream.codec_name, pixelFormat: stream.pix_fmt, fileSize: fs.statSync(file).size, warnings, damagedBands: bands } };
+  const before = await writePng(task, folder, pixels, width, height, path.join(folder, 'before.png'));
+  return { width, height, pixels, bands, before, diagnosis: { codec: stream.codec_name, pixelFormat: stream.pix_fmt, fileSize: fs.statSync(file).size, warnings, damagedBands: bands } };
 }
 
 // Damaged bands: runs of at least one JPEG block row (8) of whole rows that decoded to one flat colour,
@@ -349,16 +354,15 @@ function flatBands(pixels, width, height) {
 async function writePng(task, folder, pixels, width, height, output) {
   const raw = path.join(folder, 'pixels.rgb');
   fs.writeFileSync(raw, pixels);
-  await run(task, settings.ffmpeg, ['-hide_banner', '-nostdin', '-v', 'error', '-y', '-f', 'rawvideo', '-pix_fmt', 'rgb24', '-s', `${width}x${height}`, '-i', raw, '-frames:v', '1', output]);
+  await ffmpegStep(task, ['-f', 'rawvideo', '-pix_fmt', 'rgb24', '-s', `${width}x${height}`, '-i', raw, '-frames:v', '1', output]);
   fs.rmSync(raw);
   return output;
 }
 
 async function inspectPhoto(task, folder, { path: source }) {
   progress('Decoding the photo');
-  const image = await decode(task, source);
-  const before = await writePng(task, folder, image.pixels, image.width, image.height, path.join(folder, 'before.png'));
-  return { width: image.width, height: image.height, before, diagnosis: image.diagnosis };
+  const { width, height, before, diagnosis } = await decode(task, folder, source);
+  return { width, height, before, diagnosis };
 }
 
 // Marks a dot or a stroke: points are fractions of the width and height, the radius a fraction of the
@@ -416,7 +420,7 @@ async function fill(task, pixels, mask, width, height) {
   }
 }
 
-// Enhancement filters in the order they apply; none is a face model (none is available), face is a gentle sharpen.
+// Enhancement filters in the order they apply. No face model is available, so face is a gentle sharpen.
 const FILTERS = [
   ['denoise', 'hqdn3d=4:3:6:4.5'],
   ['deblur', 'unsharp=5:5:1.0'],
@@ -429,9 +433,8 @@ const PHOTO_PRICES = { repair: 990000, enhance2: 990000, enhance4: 1490000, comb
 async function photo(task, folder, { path: source, mode, scale, marks = [], options = {} }) {
   const factor = Number(scale) === 4 ? 4 : 2;
   progress('Decoding the photo');
-  const image = await decode(task, source);
-  const { width, height } = image;
-  const before = await writePng(task, folder, image.pixels, width, height, path.join(folder, 'before.png'));
+  const image = await decode(task, folder, source);
+  const { width, height, before } = image;
   const notes = [], steps = [];
   let output = before;
   if (mode !== 'enhance') {
@@ -450,7 +453,7 @@ async function photo(task, folder, { path: source, mode, scale, marks = [], opti
     const chosen = FILTERS.filter(([option]) => options[option]);
     const filtered = path.join(folder, 'filtered.png');
     progress('Applying enhancement filters');
-    await run(task, settings.ffmpeg, ['-hide_banner', '-nostdin', '-v', 'error', '-y', '-i', output, '-frames:v', '1',
+    await ffmpegStep(task, ['-i', output, '-frames:v', '1',
       ...(chosen.length ? ['-vf', chosen.map(([, filter]) => filter).join(',')] : []), filtered]);
     progress(`Upscaling ${factor}x with Real-ESRGAN`);
     output = path.join(folder, 'enhanced.png');
