@@ -215,8 +215,8 @@ internal sealed class Studio : Window
         if (msg["progress"] is { } progress)
         {
             stageText = S(progress, "stage");
-            var k = D(progress, "total");
-            var d = D(progress, "done");
+            var total = D(progress, "total");
+            var done = D(progress, "done");
             if (progress["frames"] is not null) stageText += "  •  " + S(progress, "frames") + " frames";
             if (live is not null) live.Text = stageText;
             if (this.progress is not null)
@@ -224,8 +224,8 @@ internal sealed class Studio : Window
                 // The bar falls back to indeterminate when the total is zero or negative, or when
                 // "done" is missing, which avoids dividing by zero. For example, done 30 and total
                 // 120 give 25.
-                this.progress.IsIndeterminate = k <= 0 || progress["done"] is null;
-                if (!this.progress.IsIndeterminate) this.progress.Value = Math.Clamp(d / k * 100, 0, 100);
+                this.progress.IsIndeterminate = total <= 0 || progress["done"] is null;
+                if (!this.progress.IsIndeterminate) this.progress.Value = Math.Clamp(done / total * 100, 0, 100);
             }
             foot.Text = stageText;
         }
