@@ -602,9 +602,9 @@ internal sealed class Studio : Window
         card.Children.Add(Look.T("Your memories deserve a second chance.", 19));
         card.Children.Add(Look.T("NO RECOVERY. NO PAYMENT.", 14, Look.Mint, true));
         card.Children.Add(Look.T("Photos and videos are processed on your computer. Real-ESRGAN enhancement uses models included with the application. A network connection is needed only to verify a USDT payment.", 14, Look.Sub));
-        Look.Row(card).Children.Add(Look.B("Third-party notices", () => ProcessFolder("licenses")));
+        Look.Row(card).Children.Add(Look.B("Third-party notices", () => OpenFolder("licenses")));
     }
-    private static void ProcessFolder(string name)
+    private static void OpenFolder(string name)
     {
         // The folder path goes through ArgumentList without the shell, so a path with spaces
         // reaches Explorer as a single argument.
