@@ -337,7 +337,7 @@ internal sealed class Studio : Window
         await Work(area, async () => s.Inspect = await engine.Call("inspectPhoto", new { path = file }));
     }
     private Button Choose(string title, string filter) => ActionButton(title, async () => { var path = Pick(filter); if (path is not null) await SelectFile(path); });
-    private bool inspectedVideo, readInvoice, shuttingDown, refreshing;
+    private bool inspectedVideo, invoicesRead, shuttingDown, refreshing;
     private TextBlock? live, countdown;
     private ProgressBar? progress;
     private MediaElement? player;
@@ -618,10 +618,10 @@ internal sealed class Studio : Window
         Look.Row(invoices).Children.Add(ActionButton("View local invoices", async () =>
         {
             history = await engine.Call("orders", null);
-            readInvoice = true;
+            invoicesRead = true;
             Render();
         }));
-        if (readInvoice)
+        if (invoicesRead)
         {
             if (history is JsonArray items)
             {
