@@ -24,7 +24,7 @@ internal sealed class Studio : Window
     private readonly Dictionary<string, Button> navigation = new();
     private readonly StackPanel page = new();
     private readonly TextBlock foot = Look.T("Opening recovery engine…", 12, Look.Sub);
-    private readonly TextBlock heading = Look.T("", 30, Look.Ink, true), tickLabel = Look.T("", 18, Look.Mint, true);
+    private readonly TextBlock heading = Look.T("", 30, Look.Ink, true);
     private readonly ScrollViewer scroll = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly Stopwatch accountClock = new();
