@@ -301,14 +301,13 @@ internal sealed class Studio : Window
     {
         var hero = Box(); hero.Children.Add(Look.T("Your memories deserve a second chance.", 27, Look.Ink, true));
         hero.Children.Add(Look.T("Repair a damaged recording or restore a photograph on this computer.", 15, Look.Sub));
-        foreach (var item in new[]
+        foreach (var (name, text) in new[]
         {
             ("Video Repair", "Inspect a recording, recover its playable video and audio, and review a watermarked preview."),
             ("Photo Repair", "Recover readable pixels and paint over damaged areas at their original resolution."),
             ("Photo Enhance", "Improve detail and reduce compression artifacts with onboard Real-ESRGAN models.")
         })
         {
-            var name = item.Item1; var text = item.Item2;
             var card = Box(name, text);
             Look.Row(card).Children.Add(Look.B("Open " + name, () => Navigate(name), false));
         }
@@ -386,7 +385,7 @@ internal sealed class Studio : Window
         {
             var scale = Look.Row(settings);
             scale.Children.Add(Look.T("Output scale", 14, Look.Sub));
-            foreach (var value in new[] { 2, 4 }) { var v = value; scale.Children.Add(Look.B(v + "×", () => { s.Scale = v; Render(); }, s.Scale == v)); }
+            foreach (var v in new[] { 2, 4 }) scale.Children.Add(Look.B(v + "×", () => { s.Scale = v; Render(); }, s.Scale == v));
             var features = Look.Row(settings);
             features.Children.Add(Look.Check("Noise & JPEG artifact reduction", s.Denoise, v => s.Denoise = v));
             features.Children.Add(Look.Check("Reduce blur", s.Deblur, v => s.Deblur = v));
@@ -566,8 +565,8 @@ internal sealed class Studio : Window
             if (status == "Awaiting Confirmation") actions.Children.Add(ActionButton("Cancel invoice", async () =>
             {
                 if (!Confirm("Cancel this invoice? Only cancel if you have not sent payment.")) return;
-                var updated = await engine.Call("cancelInvoice", new { invoiceId = id });
-                invoice = updated; Render();
+                invoice = await engine.Call("cancelInvoice", new { invoiceId = id });
+                Render();
             }));
         }
         Look.Row(page).Children.Add(Look.B("Back", () => Navigate(checkoutFrom!)));
