@@ -200,7 +200,7 @@ internal sealed class Compare : StackPanel
             // image coordinates, so the processed image shows only right of the divider.
             double x = sw * (split?.Value ?? .5);
             double clipLeft = Math.Clamp(x - left, 0, w);
-            second.Clip = new System.Windows.Media.RectangleGeometry(new(clipLeft, 0, w - clipLeft, h));
+            second.Clip = new RectangleGeometry(new(clipLeft, 0, w - clipLeft, h));
             stage.Children.Add(new System.Windows.Shapes.Line
             {
                 X1 = x,
@@ -221,7 +221,7 @@ internal sealed class Compare : StackPanel
             // the line is 10.8 px wide, and never less than 2.
             double thick = Math.Max(2, 2 * shape.radius * Math.Min(w, h));
             var paint = Look.Color("#BC77E6CF");
-            var points = new System.Windows.Media.PointCollection(shape.points.Select(p => new Point(left + p[0] * w, top + p[1] * h)));
+            var points = new PointCollection(shape.points.Select(p => new Point(left + p[0] * w, top + p[1] * h)));
             if (points.Count == 1)
             {
                 var dot = new System.Windows.Shapes.Ellipse { Width = thick, Height = thick, Fill = paint, IsHitTestVisible = false };
@@ -234,9 +234,9 @@ internal sealed class Compare : StackPanel
                 Points = points,
                 Stroke = paint,
                 StrokeThickness = thick,
-                StrokeStartLineCap = System.Windows.Media.PenLineCap.Round,
-                StrokeEndLineCap = System.Windows.Media.PenLineCap.Round,
-                StrokeLineJoin = System.Windows.Media.PenLineJoin.Round,
+                StrokeStartLineCap = PenLineCap.Round,
+                StrokeEndLineCap = PenLineCap.Round,
+                StrokeLineJoin = PenLineJoin.Round,
                 IsHitTestVisible = false
             });
         }
