@@ -516,7 +516,7 @@ internal sealed class Studio : Window
             Look.Row(pro).Children.Add(ActionButton("Choose Unlimited PRO", () => Buy("pro")));
             return;
         }
-        var order = invoice!;
+        var order = invoice;
         string status = S(order, "status"), id = S(order, "id"), wallet = S(order, "wallet");
         var card = Box(status, S(order, "name"));
         card.Children.Add(Look.T("Base price   " + BasePrice(N(order, "base")) + " USDT", 14, Look.Sub));
@@ -569,7 +569,7 @@ internal sealed class Studio : Window
                 Render();
             }));
         }
-        Look.Row(page).Children.Add(Look.B("Back", () => Navigate(checkoutFrom!)));
+        Look.Row(page).Children.Add(Look.B("Back", () => Navigate(checkoutFrom)));
     }
     private void Pricing()
     {
