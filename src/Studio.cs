@@ -199,8 +199,8 @@ internal sealed class Studio : Window
     /// <summary>
     /// Elapsed time comes from a Stopwatch added to the engine's "issued" time, not from the
     /// Windows clock, so changing the system date does not move the PRO countdown. The stopwatch
-    /// must be restarted whenever account is replaced, as in RefreshAccount and activation. Otherwise the elapsed
-    /// time would be added to the wrong base.
+    /// must be restarted whenever account is replaced, as in RefreshAccount and activation.
+    /// Otherwise the elapsed time would be added to the wrong base.
     /// </summary>
     private long AccountNow => N(account!, "issued") + (long)accountClock.Elapsed.TotalSeconds;
     /// <summary>
